@@ -1,0 +1,11 @@
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    public class ExchangeCalendarLoaderPluginConstants
+    {
+        /// <summary>
+        /// The source type and timeline type share the same name.
+        /// </summary>
+        public const string SourceTypeName = "ManicTime/ExchangeCalendar";
+        public const string TimelineTypeName = "ManicTime/ExchangeCalendar";
+    }
+}

@@ -1,0 +1,89 @@
+using System;
+using System.Linq;
+using Oblatix.ManicTime.Common;
+using Oblatix.ManicTime.Plugins.Activities;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.DayStartShifting;
+using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+using ManicTime.GoogleCalendar;
+
+namespace ClientPlugins.Timelines.GoogleCalendar
+{
+    public class GoogleCalendarImporter
+    {
+        private readonly GoogleCalendarService googleCalendarService;
+        private readonly GlobalAppSettings globalAppSettings;
+        public GoogleCalendarImporter(GoogleCalendarService googleCalendarService, GlobalAppSettings globalAppSettings)
+        {
+            this.googleCalendarService = googleCalendarService;
+            this.globalAppSettings = globalAppSettings;
+        }
+
+        /// <summary>
+        /// Builds one group per calendar and one activity per event, clipped to the from..to
+        /// window. Blocks the caller until the service call completes.
+        /// </summary>
+        public Activity[] GetEvents(string timelineKey, Func<Oblatix.ManicTime.Plugins.Groups.Group> createGroup, Func<Activity> createActivity, string[] calendarIds, DateTime from, DateTime to)
+        {
+            var calendarEvents = googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds).Result;
+
+            return calendarEvents.SelectMany(
+                a =>
+                    {
+                        var dayStartShift = globalAppSettings.GetSnapshot(null, false).GetDayStartShift();
+                        var group = createGroup();
+                        group.SourceId = a.Id;
+                        group.Color = a.Color;
+                        group.DisplayName = a.Title;
+                        group.DisplayKey = group.DisplayName;
+
+                        return a.CalendarEvents
+                            .Where(aa =>
+                            {
+                                if (aa.IsAllDay)
+                                {
+                                    var eventStartTime = aa.StartTime;
+                                    var eventEndTime = aa.EndTime;
+
+                                    // An all-day event is kept only if it starts no later than the
+                                    // day start of from and ends no earlier than the day start of
+                                    // to, so it must span the whole viewed range.
+                                    return !(eventStartTime.DateTime.FromUnshiftedDateTime() > from.AsStartDate(dayStartShift))
+                                           && !(eventEndTime.DateTime.FromUnshiftedDateTime() < to.AsStartDate(dayStartShift));
+                                }
+
+                                return true;
+                            })
+                            .Select(e =>
+                            {
+                                var activity = createActivity();
+                                // Prefixing the group id keeps activity ids distinct when the same
+                                // event id occurs in more than one calendar.
+                                activity.SourceId = group.GroupId + "-" + e.Id;
+                                activity.DisplayName = e.Summary +
+                                                       (string.IsNullOrEmpty(e.Location) ? "" : " in " + e.Location);
+                                activity.DetailsDescription = activity.DisplayName.GetPluginDetailsDescription(e.Description);
+                                activity.Group = group;
+                                activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(e.Description);
+                                // All-day events fill the whole requested window and are marked
+                                // inactive, whatever their own dates.
+                                if (e.IsAllDay)
+                                {
+                                    activity.StartTime = from;
+                                    activity.IsActive = false;
+                                    activity.EndTime = to;
+                                }
+                                else
+                                {
+                                    // Timed events are clamped to the window, e.g. an event from
+                                    // 08:00 to 10:00 viewed from 09:00 becomes 09:00 to 10:00.
+                                    activity.StartTime = from > e.StartTime.DateTime ? from : e.StartTime.DateTime;
+                                    activity.EndTime = to < e.EndTime.DateTime ? to : e.EndTime.DateTime;
+                                }
+
+                                return activity;
+                            });
+                    }).ToArray();
+        }
+    }
+}

@@ -1,0 +1,14 @@
+namespace ClientPlugins.Timelines.OutlookCalendar;
+
+using ManicTime;
+using Microsoft.Extensions.DependencyInjection;
+
+public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
+{
+	public void ConfigureServices(IServiceCollection services)
+	{
+		// Both are singletons, so one loader and one fetcher serve every timeline of this type.
+		services.AddSingleton<OutlookCalendarDayViewLoader>();
+		services.AddSingleton<OutlookCalendarActivityFetcher>();
+	}
+}

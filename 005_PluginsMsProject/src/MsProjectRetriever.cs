@@ -1,0 +1,62 @@
+using ManicTime.Client.Tracker;
+using Finkit.ManicTime.Common.Win32.COM;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
+using System.Runtime.InteropServices;
+
+namespace Plugins.MsProject
+{
+  /// <summary>
+  /// Caching is enabled, so a retrieved document can be reused instead of querying the running
+  /// instance on every check.
+  /// </summary>
+  [DocumentRetreiver(DocumentCacheOption = DocumentCacheOption.Enabled)]
+  public class MsProjectRetriever : DocumentRetreiverBase
+  {
+        private readonly Dictionary<string, DocumentInfo> reretered = new Dictionary<string, DocumentInfo>();
+
+        /// <summary>
+        /// Only a process named winword matches; the comparison ignores case, so "WINWORD" also
+        /// qualifies.
+        /// </summary>
+        protected override bool CheckForProcess(ApplicationInfo application) => string.Equals(application.ProcessName, "winword", StringComparison.OrdinalIgnoreCase);
+
+        const uint RpcServerCallRetryLater = 0x8001010A;
+
+        private DocumentInfo? GetActiveWord()
+        {
+            dynamic? activeWordApplicationObject = null;
+
+            try
+            {
+                // Throws if no running instance is registered; nothing here catches it, so it
+                // reaches the caller.
+                activeWordApplicationObject = MarshalEx.GetActiveObject("Word.Application");
+
+                var activeDocument = ReflectionDynamicWrapperExtension.ToReflectionDynamicWrapper(activeWordApplicationObject).ActiveDocument;
+                var FullName = ReflectionDynamicWrapperExtension.ToReflectionDynamicWrapper(activeDocument).FullName;
+                // A null, empty or whitespace path yields no document rather than an entry with an
+                // empty name.
+                if (string.IsNullOrWhiteSpace(FullName))
+                    return null;
+
+                var result = new DocumentInfo
+                {
+                    DocumentType = "MAM",
+                    DocumentGroupName = Path.GetFileNameWithoutExtension(FullName),
+                    DocumentName = FullName
+                };
+
+                return result;
+            }
+            finally
+            {
+                // Released in finally so the reference is dropped even when a property read
+                // throws.
+                if (activeWordApplicationObject != null)
+                    Marshal.ReleaseComObject(activeWordApplicationObject);
+            }
+        }
+
+  }
+}
