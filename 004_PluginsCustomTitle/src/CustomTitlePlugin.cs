@@ -11,6 +11,9 @@ namespace Plugins.CustomTitle
     [Plugin]
     public class CustomTitlePlugin: IDisposable
     {
+        public const string COMMON_RULES_FILE_NAME = "CommonTitleRules.json";
+        public const string LOCAL_RULES_FILE_NAME = "LocalTitleRules.json";
+
         private readonly CustomTitleRetreiver _customTitleRetreiver;
         private readonly JumpListRecentFileRetriever _jumpListRecentFileRetriever;
         private readonly IDisposable _disposable;

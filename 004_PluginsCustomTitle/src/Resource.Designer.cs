@@ -44,6 +44,15 @@ namespace Plugins.CustomTitle {
         }
         
         /// <summary>
+        ///   Looks up the content of an empty custom title rules file.
+        /// </summary>
+        internal static string EmptyCustomTitleClassificationRulesJson {
+            get {
+                return Manager.GetString("EmptyCustomTitleClassificationRulesJson", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up the localized description of the plugin.
         /// </summary>
         internal static string LocalizedString {

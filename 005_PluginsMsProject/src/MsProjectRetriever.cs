@@ -23,6 +23,21 @@ namespace Plugins.MsProject
 
         const uint RpcServerCallRetryLater = 0x8001010A;
 
+        /// <summary>
+        /// A Word that is busy answers RpcServerCallRetryLater; that counts as no document for now.
+        /// </summary>
+        protected override DocumentInfo? GetDocumentInfo(ApplicationInfo application)
+        {
+            try
+            {
+                return GetActiveWord();
+            }
+            catch (COMException e) when ((uint)e.ErrorCode == RpcServerCallRetryLater)
+            {
+                return null;
+            }
+        }
+
         private DocumentInfo? GetActiveWord()
         {
             dynamic? activeWordApplicationObject = null;
