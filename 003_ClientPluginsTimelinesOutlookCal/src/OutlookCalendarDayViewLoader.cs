@@ -11,9 +11,7 @@ using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Helpers;
-using Finkit.ManicTime.Shared.Localization;
 using Finkit.ManicTime.Shared.Logging;
-using Finkit.ManicTime.Shared.Time;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {

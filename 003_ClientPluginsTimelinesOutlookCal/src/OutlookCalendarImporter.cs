@@ -4,15 +4,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Win32.COM;
-using Oblatix.ManicTime.Plugins;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Plugins.Groups;
-using Oblatix.ManicTime.Shared.DayStartShifting;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Logging;
-using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Win32.COM;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.Reporting.ActivityReport;
 
 namespace ClientPlugins.Timelines.OutlookCalendar {
 	public static class OutlookCalendarImporter {
@@ -177,7 +177,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar {
 			object outlook = null;
 			try {
 				outlook = Activator.CreateInstance(Type.GetTypeFromProgID("Outlook.Application"));
-				var mapi = InvokeMember(outlook, "GetNameSpace", BindingFlags.GetProperty);
+				var mapi = InvokeMember(outlook, "GetNameSpace", BindingFlags.InvokeMethod, "MAPI");
 				var folders = InvokeMember(mapi, "Folders", BindingFlags.GetProperty);
 				var all = new List<OutlookCalendarFolder>();
 				GetCalendarFolders(all, "", folders, 0);

@@ -1,5 +1,6 @@
 namespace ClientPlugins.Timelines.OutlookCalendar;
 
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -10,5 +11,6 @@ public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator
 		// Both are singletons, so one loader and one fetcher serve every timeline of this type.
 		services.AddSingleton<OutlookCalendarDayViewLoader>();
 		services.AddSingleton<OutlookCalendarActivityFetcher>();
+		services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
 	}
 }

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
-using Oblatix.ManicTime.Plugins.Groups;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Shared.Helpers;
 
 namespace ClientPlugins.Timelines.OutlookCalendar {
 	/// <summary>

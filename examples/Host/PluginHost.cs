@@ -1,5 +1,14 @@
 using System.Reflection;
 using System.Text.Json;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.Plugins;
@@ -20,6 +29,8 @@ public sealed class PluginHost : IDisposable
     private readonly List<object> _plugins = new();
 
     public GlobalAppSettings Settings { get; }
+    public TimelineTypeRegistry TimelineTypes { get; } = new();
+    public SourceTypeRegistry SourceTypes { get; } = new();
 
     /// <summary>The document retrievers that the plug-ins register, in their call order.</summary>
     public IReadOnlyList<IDocumentRetreiver> DocumentRetrievers { get; }
@@ -33,21 +44,89 @@ public sealed class PluginHost : IDisposable
             var context = new PluginContext(name, Path.GetDirectoryName(assembly.Location)!, Path.Combine(dataDir, "Plugins", name));
             var services = new ServiceCollection();
             services.AddSingleton(Settings);
+            services.AddSingleton<ITimelineTypeRegistry>(TimelineTypes);
+            services.AddSingleton<ITimelineFactory>(TimelineTypes);
+            services.AddSingleton<ITimelineEntityFactory>(TimelineTypes);
+            services.AddSingleton<ISourceTypeRegistry>(SourceTypes);
+            services.AddSingleton<ITranslator, Translator>();
             services.AddSingleton(context);
             using (var configuratorServices = services.BuildServiceProvider())
             {
-                foreach (var type in assembly.GetTypes().Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
+                foreach (var type in LoadableTypes(assembly).Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
                     ((IServiceConfigurator)ActivatorUtilities.CreateInstance(configuratorServices, type)).ConfigureServices(services);
             }
+            // The host hands a wizard page's factory to the plug-in that registers the page.
+            foreach (var page in services.Select(s => s.ServiceType).Where(t => typeof(WizardModel<TimelineEditorWizardState>).IsAssignableFrom(t)).ToArray())
+                services.AddSingleton(typeof(Func<>).MakeGenericType(page), provider =>
+                    typeof(PluginHost).GetMethod(nameof(CreateFactory), BindingFlags.NonPublic | BindingFlags.Static)!.MakeGenericMethod(page).Invoke(null, [provider])!);
             var container = services.BuildServiceProvider();
             _containers.Add(container);
-            foreach (var type in assembly.GetTypes().Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
+            foreach (var type in LoadableTypes(assembly).Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
                 _plugins.Add(ActivatorUtilities.CreateInstance(container, type));
         }
         DocumentRetrievers = _containers
             .SelectMany(c => c.GetServices<IDocumentRetreiver>())
             .OrderBy(r => r.GetType().GetCustomAttribute<DocumentRetreiverAttribute>()?.CallOrder ?? int.MaxValue)
             .ToArray();
+    }
+
+    /// <summary>The assembly's types, less the WPF views, which cannot load where WPF does not run.</summary>
+    private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+    {
+        try
+        {
+            return assembly.GetTypes();
+        }
+        catch (ReflectionTypeLoadException e)
+        {
+            return e.Types.OfType<Type>();
+        }
+    }
+
+    private static Func<T> CreateFactory<T>(IServiceProvider provider) where T : notnull => provider.GetRequiredService<T>;
+
+    /// <summary>A timeline of a registered type, filled from saved JSON: the timeline's own fields by name, all else into its properties.</summary>
+    public Timeline LoadTimeline(string timelineTypeName, string json)
+    {
+        var timeline = TimelineTypes.Create(timelineTypeName, "{0}");
+        foreach (var field in JsonDocument.Parse(json).RootElement.EnumerateObject())
+        {
+            var property = typeof(Timeline).GetProperty(field.Name);
+            if (property?.CanWrite == true && property.DeclaringType == typeof(Timeline))
+                property.SetValue(timeline, field.Value.Deserialize(property.PropertyType));
+            else
+                timeline.Properties[field.Name] = field.Value.Clone();
+        }
+        return timeline;
+    }
+
+    /// <summary>The activities of the timeline's type for each day, from its activity fetcher.</summary>
+    public IEnumerable<Activity> Fetch(string timelineTypeName, Timeline timeline, DateOnly from, DateOnly to) =>
+        SourceTypes.ActivityFetchers[timelineTypeName].Enumerate(timeline, from.DayNumber, to.DayNumber, null, DefaultNodeBehavior.Include);
+
+    /// <summary>What the type's day-view loader reports for the timelines, each report as it comes, until all have reported.</summary>
+    public List<(Timeline Timeline, DayViewLoadResult? Result, Exception? Error)> LoadDayView(string timelineTypeName, DateTime from, DateTime to, params Timeline[] timelines)
+    {
+        var reports = new List<(Timeline, DayViewLoadResult?, Exception?)>();
+        var reported = new HashSet<Timeline>();
+        var allReported = new ManualResetEventSlim();
+        SourceTypes.DayViewLoaders[timelineTypeName].BeginLoad(timelines.ToDictionary(t => t, _ => (object)null!), from, to, (results, error) =>
+        {
+            lock (reports)
+            {
+                foreach (var (timeline, result) in results)
+                {
+                    reports.Add((timeline, result, error));
+                    reported.Add(timeline);
+                }
+                if (reported.Count == timelines.Length)
+                    allReported.Set();
+            }
+        });
+        if (!allReported.Wait(TimeSpan.FromMinutes(2)))
+            throw new TimeoutException("The day-view loader did not report every timeline.");
+        lock (reports)
+            return reports.ToList();
     }
 
     /// <summary>The data folder from HOST_DATA_DIR (default ./data) and the settings from settings.json in it.</summary>

@@ -1,6 +1,6 @@
 // Stand-in for the host program's settings: a data folder and named values, read through
 // immutable snapshots, with subscribers told of each change.
-using System.Text.Json;
+using Finkit.ManicTime.Shared.Helpers;
 
 namespace Finkit.ManicTime.Shared.AppSettings
 {
@@ -62,21 +62,12 @@ namespace Finkit.ManicTime.Shared.AppSettings
         {
             public Dictionary<string, object?> Values { get; } = values;
 
-            public T? Get<T>(string name) => Values.TryGetValue(name, out var value) ? ConvertValue<T>(value) : default;
+            public T? Get<T>(string name) => Values.TryGetValue(name, out var value) ? StoredValue.As<T>(value) : default;
 
             public string DataDir() => dataDir;
 
             public TimeSpan GetDayStartShift() => Get<TimeSpan?>(AppSettingsProvider.Resource.Day_start_shift) ?? TimeSpan.Zero;
         }
-
-        /// <summary>Values read from a settings file arrive as JSON; others are taken as they are.</summary>
-        internal static T? ConvertValue<T>(object? value) => value switch
-        {
-            null => default,
-            T typed => typed,
-            JsonElement json => json.Deserialize<T>(),
-            _ => JsonSerializer.Deserialize<T>(JsonSerializer.Serialize(value)),
-        };
     }
 
     /// <summary>Names of the host settings that plug-ins read.</summary>

@@ -1,6 +1,7 @@
 // Stand-in for the host program's shared helpers that the plug-ins call.
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Text.Json;
 
 namespace Finkit.ManicTime.Shared.Logging
 {
@@ -33,6 +34,60 @@ namespace Finkit.ManicTime.Shared.Helpers
                     Thread.Sleep(50 * attempt);
                 }
             }
+        }
+    }
+
+    /// <summary>Values stored by name: read from a JSON file they arrive as JSON, others are taken as they are.</summary>
+    public static class StoredValue
+    {
+        public static T? As<T>(object? value) => value switch
+        {
+            null => default,
+            T typed => typed,
+            JsonElement json => json.Deserialize<T>(),
+            _ => JsonSerializer.Deserialize<T>(JsonSerializer.Serialize(value)),
+        };
+    }
+
+    public static class ThreadHelper
+    {
+        /// <summary>Runs the work on the thread pool; an exception is logged instead of ending the process.</summary>
+        public static void QueueUserWorkItem(Action work) => ThreadPool.QueueUserWorkItem(_ =>
+        {
+            try { work(); }
+            catch (Exception e) { Logging.ApplicationLog.WriteError(e); }
+        });
+    }
+
+    public static class ColorHelper
+    {
+        public static int RgbValuesToColor(int red, int green, int blue) => (red << 16) | (green << 8) | blue;
+    }
+
+    public static class RandomColorGenerator
+    {
+        /// <summary>A colour picked by the text, so the same text always gets the same colour.</summary>
+        public static int GetRandomColor(string text)
+        {
+            var hash = 17;
+            foreach (var c in text)
+                hash = unchecked(hash * 31 + c);
+            var random = new Random(hash);
+            return ColorHelper.RgbValuesToColor(random.Next(96, 256), random.Next(96, 256), random.Next(96, 256));
+        }
+    }
+
+    public static class SharedDateTimeHelper
+    {
+        public static string FormatIso8601(DateTimeOffset value) => value.ToString("o");
+    }
+
+    public static class EnumerableExtensions
+    {
+        public static void Each<T>(this IEnumerable<T> items, Action<T> action)
+        {
+            foreach (var item in items)
+                action(item);
         }
     }
 

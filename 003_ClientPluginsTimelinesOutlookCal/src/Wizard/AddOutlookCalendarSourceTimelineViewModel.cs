@@ -187,8 +187,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                 OutlookCalendarTimeline outlookCalendarTimeline;
                 if (State.EditedTimeline == null)
                 {
-                    outlookCalendarTimeline = (OutlookCalendarTimeline)timelineFactory.Create("OutlookCalendar", "OutlookCalendar");
-                    outlookCalendarTimeline.SourceTypeName = "OutlookCalendar";
+                    outlookCalendarTimeline = (OutlookCalendarTimeline)timelineFactory.Create(OutlookCalendarPlugin.resourceName, "OutlookCalendar");
+                    outlookCalendarTimeline.SourceTypeName = OutlookCalendarPlugin.resourceName;
                 }
                 else
                 {
