@@ -1,10 +1,10 @@
 using System;
 using System.Linq;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Plugins.Activities;
-using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.DayStartShifting;
-using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Reporting.ActivityReport;
 using ManicTime.GoogleCalendar;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
@@ -23,7 +23,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         /// Builds one group per calendar and one activity per event, clipped to the from..to
         /// window. Blocks the caller until the service call completes.
         /// </summary>
-        public Activity[] GetEvents(string timelineKey, Func<Oblatix.ManicTime.Plugins.Groups.Group> createGroup, Func<Activity> createActivity, string[] calendarIds, DateTime from, DateTime to)
+        public Activity[] GetEvents(string timelineKey, Func<Finkit.ManicTime.Plugins.Groups.Group> createGroup, Func<Activity> createActivity, string[] calendarIds, DateTime from, DateTime to)
         {
             var calendarEvents = googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds).Result;
 

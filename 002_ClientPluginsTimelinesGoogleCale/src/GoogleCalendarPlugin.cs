@@ -1,4 +1,13 @@
-using Oblatix.ManicTime.Shared.Plugins;
+using System;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client.ActivityTimelines;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Plugins;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders;
+using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
 {
@@ -12,6 +21,30 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         public const string SourceTypeName = "ManicTime/GoogleCalendar";
         public const string TimelineTypeName = "ManicTime/GoogleCalendar";
 
-        private const string displayName = "ManicTime.Plugin.GoogleCalendar.Name";
+        internal const string displayName = "ManicTime.Plugin.GoogleCalendar.Name";
+
+        /// <summary>
+        /// Registers the timeline type, its wizard, fetcher and day-view loader, all under displayName.
+        /// </summary>
+        public GoogleCalendarPlugin(ITranslator translator, ITimelineTypeRegistry timelineTypeRegistry, ISourceTypeRegistry sourceTypeRegistry,
+            PluginContext pluginContext, GoogleCalendarDayViewLoader loader,
+            Func<AddGoogleCalendarTimelineViewModel> createAddGoogleCalendarTimelineViewModel, GoogleCalendarActivityFetcher googleCalendarActivityFetcher)
+        {
+            var timelineType = new TimelineType(pluginContext.Spec, displayName, () => translator.GetTranslation(displayName))
+                .WithAllowMultipleInstances(true);
+
+            timelineTypeRegistry.RegisterTimeline(timelineType);
+            timelineTypeRegistry.RegisterTimelineFactory(displayName,
+                () => new GoogleCalendarTimeline(timelineType, TimelineTypeName, displayName,
+                    timeline => timeline.TimelineType.GetDefaultDisplayName()));
+            timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(displayName, () => new SingleGroupActivity());
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(displayName, createAddGoogleCalendarTimelineViewModel);
+            sourceTypeRegistry.RegisterSourceType(
+                new SourceType(displayName, () => translator.GetTranslation(displayName), 6)
+                    .WithHelpTopic(WebTopics.HelpAddGoogleTimeline));
+
+            sourceTypeRegistry.RegisterActivityFetcher(displayName, googleCalendarActivityFetcher);
+            sourceTypeRegistry.RegisterDayViewLoader(displayName, loader);
+        }
     }
 }

@@ -1,10 +1,11 @@
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
+using ManicTime.GoogleCalendar;
 using System;
 using System.Linq;
 using System.Threading;
@@ -252,8 +253,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                     return false;
                 }
 
-                editedGoogleCalendarTimeline = (GoogleCalendarTimeline)fo.Create("Addon.GoogleCalendar.Name", "All, {0}");
-                editedGoogleCalendarTimeline.SourceTypeName = "Addon.GoogleCalendar.Name";
+                editedGoogleCalendarTimeline = (GoogleCalendarTimeline)fo.Create(GoogleCalendarPlugin.displayName, "All, {0}");
+                editedGoogleCalendarTimeline.SourceTypeName = GoogleCalendarPlugin.displayName;
                 editedGoogleCalendarTimeline.TimelineKey = fy;
                 // Uses the signed-in account's UserId; only reachable when fx is not null.
                 editedGoogleCalendarTimeline.SourceAddress = $"https://calendar.google.com/calendar/embed?src={fx.UserId}";
