@@ -34,8 +34,22 @@ public static class CalendarStandIn
     {
         static JsonNode Time(DateTimeOffset time) => new JsonObject { ["dateTime"] = time.ToString("o") };
         static JsonNode Date(int day) => new JsonObject { ["date"] = Day.AddDays(day).ToString("yyyy-MM-dd") };
+        static JsonNode Meeting(string id, string subject, string location, DateTimeOffset start, DateTimeOffset end, params string[] categories) => new JsonObject
+        {
+            ["id"] = id, ["subject"] = subject, ["location"] = location, ["isAllDay"] = false,
+            ["start"] = start.ToString("o"), ["end"] = end.ToString("o"), ["categories"] = new JsonArray(categories.Select(c => (JsonNode)c).ToArray()),
+        };
         return new JsonObject
         {
+            ["graph"] = new JsonObject
+            {
+                // Not the local zone of any test machine, so unconverted mailbox times would show.
+                ["timeZone"] = "Tokyo Standard Time",
+                ["events"] = new JsonArray(
+                    Meeting("planning", "Planning", "Room 1", At(0, 8), At(0, 9, 30), "Blue", "Team"),
+                    Meeting("late", "Release", "", At(0, 23), At(1, 1)),
+                    new JsonObject { ["id"] = "holiday", ["subject"] = "Holiday", ["isAllDay"] = true, ["start"] = $"{Day.AddDays(1):yyyy-MM-dd}T00:00:00", ["end"] = $"{Day.AddDays(2):yyyy-MM-dd}T00:00:00" }),
+            },
             ["google"] = new JsonObject
             {
                 ["calendars"] = new JsonArray(

@@ -2,8 +2,10 @@ using System.Reflection;
 using System.Text.Json;
 using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Client.Timelines.Messaging;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
@@ -49,6 +51,8 @@ public sealed class PluginHost : IDisposable
             services.AddSingleton<ITimelineEntityFactory>(TimelineTypes);
             services.AddSingleton<ISourceTypeRegistry>(SourceTypes);
             services.AddSingleton<ITranslator, Translator>();
+            services.AddSingleton<TimelinesMessageClient>();
+            services.AddSingleton<IPE, PasswordEncryption>();
             services.AddSingleton(context);
             using (var configuratorServices = services.BuildServiceProvider())
             {
@@ -85,7 +89,7 @@ public sealed class PluginHost : IDisposable
 
     private static Func<T> CreateFactory<T>(IServiceProvider provider) where T : notnull => provider.GetRequiredService<T>;
 
-    /// <summary>A timeline of a registered type, filled from saved JSON: the timeline's own fields by name, all else into its properties.</summary>
+    /// <summary>A timeline of a registered type, filled from saved JSON: the timeline's own fields by name, all else into its properties (text as strings).</summary>
     public Timeline LoadTimeline(string timelineTypeName, string json)
     {
         var timeline = TimelineTypes.Create(timelineTypeName, "{0}");
@@ -95,7 +99,7 @@ public sealed class PluginHost : IDisposable
             if (property?.CanWrite == true && property.DeclaringType == typeof(Timeline))
                 property.SetValue(timeline, field.Value.Deserialize(property.PropertyType));
             else
-                timeline.Properties[field.Name] = field.Value.Clone();
+                timeline.Properties[field.Name] = field.Value.ValueKind == JsonValueKind.String ? field.Value.GetString() : field.Value.Clone();
         }
         return timeline;
     }
@@ -123,7 +127,7 @@ public sealed class PluginHost : IDisposable
                     allReported.Set();
             }
         });
-        if (!allReported.Wait(TimeSpan.FromMinutes(2)))
+        if (!allReported.Wait(TimeSpan.FromSeconds(30)))
             throw new TimeoutException("The day-view loader did not report every timeline.");
         lock (reports)
             return reports.ToList();

@@ -229,3 +229,32 @@ namespace Finkit.ManicTime.Client.Views.DayView
         void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime, Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete);
     }
 }
+
+namespace Finkit.ManicTime.Client.Timelines.Messaging
+{
+    /// <summary>Saves timelines in the host's store; here the store is the timeline object itself.</summary>
+    public class TimelinesMessageClient
+    {
+        /// <summary>The saved timeline, with the new timestamp of its stored version.</summary>
+        public Task<Timeline> SaveTimeline(Timeline timeline, CancellationToken cancellationToken)
+        {
+            timeline.Timestamp = DateTime.UtcNow.Ticks;
+            return Task.FromResult(timeline);
+        }
+    }
+}
+
+namespace Finkit.ManicTime.Common.Servers.Repositories
+{
+    /// <summary>Protects the passwords that plug-ins keep in timeline properties.</summary>
+    public interface IPE
+    {
+        string Decrypt(string encrypted);
+    }
+
+    /// <summary>The host encrypts with the user's key; this stand-in keeps passwords as Base64 of their UTF-8 text.</summary>
+    public class PasswordEncryption : IPE
+    {
+        public string Decrypt(string encrypted) => System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(encrypted));
+    }
+}

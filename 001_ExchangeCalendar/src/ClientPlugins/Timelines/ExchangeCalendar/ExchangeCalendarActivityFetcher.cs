@@ -6,8 +6,6 @@ using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
-using ManicTime.Api;
-using ManicTime.Api.Calendar;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -43,7 +41,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // Each activity is built through factory callbacks bound to this timeline, so every
             // group and activity belongs to the requested timeline. Sorting by end time needs the
             // whole set first, so nothing is yielded until all calendar items are fetched.
-            var activities = GetActivityItems(startDate, endDate)
+            var activities = GetActivityItems(timeline, startDate, endDate)
                 .Select(activity => activity.AsActivity(GetTagsNameGroup, GetActivity))
                 .OrderBy(a => a.EndTime);
 

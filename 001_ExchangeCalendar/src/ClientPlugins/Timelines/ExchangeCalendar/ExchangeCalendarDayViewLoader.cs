@@ -7,7 +7,6 @@ using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Helpers;
-using ManicTime.Api;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -53,7 +52,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 // Materialized with ToArray so the fetch and sort finish before the result is
                 // handed back, keeping the same end-time order as timeline queries.
                 var activities =
-                    GetActivityItems(fromLocalTime, toLocalTime)
+                    GetActivityItems(timelinesWithTimestamps.First().Key, fromLocalTime, toLocalTime)
                         .Select(activity => activity.AsActivity(GetTagsNameGroup, GetActivity))
                         .OrderBy(a => a.EndTime)
                         .ToArray();

@@ -6,8 +6,6 @@ using Exchange365WS;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins.Activities;
-using Finkit.ManicTime.Plugins.Attributes;
-using Finkit.ManicTime.Plugins.EntityValues;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.DayStartShifting;

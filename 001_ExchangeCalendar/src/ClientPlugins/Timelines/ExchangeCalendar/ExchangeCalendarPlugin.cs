@@ -24,7 +24,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         /// This key names the timeline type and is also used as the registry key for every
         /// registration below, so they all have to use the same value.
         /// </summary>
-        private const string NamePlugin = "ManicTime.Plugin.ExchangeCalendar.Name";
+        internal const string NamePlugin = "ManicTime.Plugin.ExchangeCalendar.Name";
 
         public ExchangeCalendarPlugin(ITranslator translator, ITimelineTypeRegistry timelineTypeRegistry, ISourceTypeRegistry sourceTypeRegistry,
             PluginContext pluginContext, ExchangeCalendarDayViewLoader loader,

@@ -1,4 +1,4 @@
-using Oblatix.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.Logging;
 using Microsoft.Identity.Client;
 using System;
 using System.Linq;
@@ -25,7 +25,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         public async Task AuthenticateAsync(CancellationToken cancellationToken)
         {
-            var publicClientApplication = PublicClientApplicationBuilder.Create(ConnectorAppProperties.ClientId)
+            var publicClientApplication = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId)
                 .WithAuthority(AadAuthorityAudience.AzureAdAndPersonalMicrosoftAccount, true)
                 .WithRedirectUri("http://localhost")
                 .Build();
@@ -57,7 +57,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     return;
                 }
 
-                var publicClientApplication = PublicClientApplicationBuilder.Create(ConnectorAppProperties.ClientId).WithRedirectUri("http://localhost").Build();
+                var publicClientApplication = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId).WithRedirectUri("http://localhost").Build();
 
                 // The saved cache has to be restored before GetAccountsAsync, otherwise the fresh
                 // application has no accounts and the silent call has nothing to use.
