@@ -20,8 +20,8 @@ public class ExchangeCalendarTests
         return new TestHost(new Dictionary<string, object?>(), typeof(ExchangeCalendarPlugin).Assembly);
     }
 
-    private static IEnumerable<(DateTimeOffset, DateTimeOffset, string?, bool)> Shown(IEnumerable<Activity> activities) =>
-        activities.Select(a => (a.StartTime, a.EndTime, a.DisplayName, a.IsActive));
+    private static IEnumerable<(DateTimeOffset, DateTimeOffset, string, bool)> Shown(IEnumerable<Activity> activities) =>
+        activities.Select(a => (a.StartTime, a.EndTime, a.DisplayName!, a.IsActive));
 
     [Fact]
     public void RegistrationReachesTheRegistries()
