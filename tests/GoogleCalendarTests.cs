@@ -53,7 +53,7 @@ public class GoogleCalendarTests
             (At(0, 23), At(1, 0), "Release", "Work", true),
             (At(0, 19), At(0, 20), "Dinner", "Home", true),
             (At(0, 9), At(0, 9, 15), "Stand-up in Hall", "Work", true),
-        }, activities.Select(a => (a.StartTime, a.EndTime, a.DisplayName, a.Group!.DisplayName, a.IsActive)));
+        }, activities.Select(a => (a.StartTime, a.EndTime, a.DisplayName!, a.Group!.DisplayName!, a.IsActive)));
         Assert.Equal(ColorHelper.RgbValuesToColor(0x9f, 0xe1, 0xe7), activities[0].Group!.Color);
         Assert.Equal(ColorHelper.RgbValuesToColor(0xf8, 0x3a, 0x22), activities[3].Group!.Color);
     }
