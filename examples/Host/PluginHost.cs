@@ -43,6 +43,7 @@ public sealed class PluginHost : IDisposable
         foreach (var assembly in pluginAssemblies)
         {
             var name = assembly.GetName().Name!;
+            var types = LoadableTypes(assembly).ToArray();
             var context = new PluginContext(name, Path.GetDirectoryName(assembly.Location)!, Path.Combine(dataDir, "Plugins", name));
             var services = new ServiceCollection();
             services.AddSingleton(Settings);
@@ -56,7 +57,7 @@ public sealed class PluginHost : IDisposable
             services.AddSingleton(context);
             using (var configuratorServices = services.BuildServiceProvider())
             {
-                foreach (var type in LoadableTypes(assembly).Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
+                foreach (var type in types.Where(t => typeof(IServiceConfigurator).IsAssignableFrom(t) && !t.IsAbstract))
                     ((IServiceConfigurator)ActivatorUtilities.CreateInstance(configuratorServices, type)).ConfigureServices(services);
             }
             // The host hands a wizard page's factory to the plug-in that registers the page.
@@ -65,7 +66,7 @@ public sealed class PluginHost : IDisposable
                     typeof(PluginHost).GetMethod(nameof(CreateFactory), BindingFlags.NonPublic | BindingFlags.Static)!.MakeGenericMethod(page).Invoke(null, [provider])!);
             var container = services.BuildServiceProvider();
             _containers.Add(container);
-            foreach (var type in LoadableTypes(assembly).Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
+            foreach (var type in types.Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
                 _plugins.Add(ActivatorUtilities.CreateInstance(container, type));
         }
         DocumentRetrievers = _containers
