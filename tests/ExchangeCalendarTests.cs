@@ -87,6 +87,9 @@ public class ExchangeCalendarTests
         Assert.Equal("Exchange calendar authentication failed", Assert.ThrowsAny<Exception>(() => test.Host.Fetch(Key, withoutCredentials, Day, Day).ToList()).Message);
         // The legacy route reads its endpoint from the hidden string table, which is not decoded here.
         Assert.IsType<NotSupportedException>(Assert.ThrowsAny<Exception>(() => test.Host.Fetch(Key, legacy, Day, Day).ToList()).GetBaseException());
+        var report = Assert.Single(test.Host.LoadDayView(Key, At(0, 0).DateTime, At(1, 0).DateTime, withoutCredentials));
+        Assert.Null(report.Result);
+        Assert.Equal("Exchange calendar authentication failed", report.Error?.Message);
     }
 
     [Fact]

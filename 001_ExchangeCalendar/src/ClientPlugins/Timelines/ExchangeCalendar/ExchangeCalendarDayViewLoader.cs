@@ -42,32 +42,40 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // onLoadComplete is therefore invoked off the caller's thread.
             ThreadHelper.QueueUserWorkItem(delegate
             {
-                var loadedActivities = new List<Activity>();
+                try
+                {
+                    var loadedActivities = new List<Activity>();
 
-                // Only the first timeline in the dictionary is used, so an empty dictionary makes
-                // First throw on the worker thread, and onLoadComplete is never reached.
-                Group? GetTagsNameGroup() => _timelineEntityFactory.Create<Group>(timelinesWithTimestamps.First().Key);
-                Activity? GetActivity() => _timelineEntityFactory.Create<Activity>(timelinesWithTimestamps.First().Key);
+                    // Only the first timeline in the dictionary is used, so an empty dictionary makes
+                    // First throw, which is reported like a failed fetch.
+                    Group? GetTagsNameGroup() => _timelineEntityFactory.Create<Group>(timelinesWithTimestamps.First().Key);
+                    Activity? GetActivity() => _timelineEntityFactory.Create<Activity>(timelinesWithTimestamps.First().Key);
 
-                // Materialized with ToArray so the fetch and sort finish before the result is
-                // handed back, keeping the same end-time order as timeline queries.
-                var activities =
-                    GetActivityItems(timelinesWithTimestamps.First().Key, fromLocalTime, toLocalTime)
-                        .Select(activity => activity.AsActivity(GetTagsNameGroup, GetActivity))
-                        .OrderBy(a => a.EndTime)
-                        .ToArray();
+                    // Materialized with ToArray so the fetch and sort finish before the result is
+                    // handed back, keeping the same end-time order as timeline queries.
+                    var activities =
+                        GetActivityItems(timelinesWithTimestamps.First().Key, fromLocalTime, toLocalTime)
+                            .Select(activity => activity.AsActivity(GetTagsNameGroup, GetActivity))
+                            .OrderBy(a => a.EndTime)
+                            .ToArray();
 
-                loadedActivities.AddRange(activities);
+                    loadedActivities.AddRange(activities);
 
-                // The result carries the first timeline alone with its activities, no folders and
-                // a null last argument; the error argument is always null here.
-                onLoadComplete(new Dictionary<Timeline, DayViewLoadResult>
-                    {
+                    // The result carries the first timeline alone with its activities, no folders and
+                    // a null last argument; the error argument is null on success.
+                    onLoadComplete(new Dictionary<Timeline, DayViewLoadResult>
                         {
-                            timelinesWithTimestamps.First().Key, new DayViewLoadResult(loadedActivities.ToArray(), Array.Empty<Folder>(), null)
-                        }
-                    },
-                    null);
+                            {
+                                timelinesWithTimestamps.First().Key, new DayViewLoadResult(loadedActivities.ToArray(), Array.Empty<Folder>(), null)
+                            }
+                        },
+                        null);
+                }
+                catch (Exception e)
+                {
+                    // A failed fetch is reported for every timeline, with no result.
+                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, _ => (DayViewLoadResult)null), e);
+                }
             });
         }
     }

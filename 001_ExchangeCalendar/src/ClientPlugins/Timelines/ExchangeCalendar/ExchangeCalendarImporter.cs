@@ -139,6 +139,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     if (from.GetShiftedTime(dayStartShift) != item.Start.ToLocalTime())
                         continue;
 
+                // A timed meeting that lies wholly outside from..to, which the widened query
+                // window returns, is dropped.
+                if (!item.IsAllDayEvent)
+                    if (item.Start.ToLocalTime() >= to || item.End.ToLocalTime() <= from)
+                        continue;
+
                 var activity = getNewActivity();
                 activity.SourceId = item.ItemId.Id;
                 activity.DisplayName = $"{item.Subject}{(string.IsNullOrEmpty(item.Location) ? "" : $" ({item.Location})")}{((item.Categories!=null && item.Categories.Length > 0) ? $" [{string.Join(", ", item.Categories)}]":"")}"; 

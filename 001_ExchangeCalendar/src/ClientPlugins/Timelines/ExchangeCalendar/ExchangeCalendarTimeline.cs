@@ -67,10 +67,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     public static class AuthenticationConstants
     {
         /// <summary>
-        /// The scopes request permission to read the user profile and the user's mail.
+        /// The scopes request permission to read the user profile, the user's calendars and the
+        /// mailbox's time zone setting.
         /// </summary>
         public const string ClientId = "YOUR_CLIENT_ID";
         public const string ReplyUri = "http://localhost";
-        public static string[] GraphScopes = { "User.read", "Mail.read" };
+        public static string[] GraphScopes = { "User.read", "Calendars.read", "MailboxSettings.read" };
     }
 }

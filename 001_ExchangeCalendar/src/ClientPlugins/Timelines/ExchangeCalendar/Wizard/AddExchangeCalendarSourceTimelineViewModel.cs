@@ -288,10 +288,12 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
 
     protected override void OnCancel()
     {
-        if (this._cts != null)
+        // Read once, as the check's finally block may clear the field on another thread.
+        CancellationTokenSource cts = this._cts;
+        if (cts != null)
         {
-            this._cts.Cancel();
-            this._cts.Dispose();
+            cts.Cancel();
+            cts.Dispose();
             base.OnCloseRequested(MessageButtons.Cancel);
         }
     }
