@@ -155,7 +155,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             {
                 // Editing skips sign-in and loads calendars straight away with the timeline's own
                 // key.
-                Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["TimelinesControl.Timeline"] : State.EditedTimeline.DisplayName; await GetCalendarLists();
+                Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current["TimelinesControl.Timeline"] : State.EditedTimeline.DisplayName;
+                try
+                {
+                    await GetCalendarLists();
+                }
+                catch (Exception ex)
+                {
+                    Error = ex;
+                }
             }
 
             // Sign-in is only offered when adding; an edited timeline keeps its existing key.
@@ -268,7 +276,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             editedGoogleCalendarTimeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current["Addon.GoogleCalendar.Name"] : Title;
             editedGoogleCalendarTimeline.UpdateInterval = TimeSpan.FromMinutes(5);
 
-            var selectedCalendars = CalendarList.Where(a => a.IsChecked).ToArray();
+            // A calendar list that failed to load counts as an empty selection.
+            var selectedCalendars = (CalendarList ?? Array.Empty<GoogleCalendarListItem>()).Where(a => a.IsChecked).ToArray();
 
             // An empty selection keeps the wizard on this page instead of saving a timeline that
             // shows nothing.
