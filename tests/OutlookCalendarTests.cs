@@ -52,7 +52,8 @@ public class OutlookCalendarTests
         Assert.Equal(ColorHelper.RgbValuesToColor(240, 240, 240), OutlookGroups.MapOutlookColorToColor(0));
         Assert.Equal(ColorHelper.RgbValuesToColor(168, 175, 42), OutlookGroups.MapOutlookColorToColor(25));
         Assert.Throws<ArgumentOutOfRangeException>(() => OutlookGroups.MapOutlookColorToColor(26));
-        Assert.Throws<ArgumentOutOfRangeException>(() => OutlookGroups.MapOutlookColorToColor(-1));
+        // -1 is a category without a colour.
+        Assert.Equal(ColorHelper.RgbValuesToColor(240, 240, 240), OutlookGroups.MapOutlookColorToColor(-1));
     }
 
     [Fact]

@@ -89,7 +89,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar {
 					InvokeMember(items, "Sort", BindingFlags.InvokeMethod, "[Start]", false);
 					InvokeMember(items, "IncludeRecurrences", BindingFlags.SetProperty, true);
 					var find = InvokeMember(items, "Restrict", BindingFlags.InvokeMethod, filter);
-					var findItem = InvokeMember(find, "FindNext", BindingFlags.InvokeMethod, null);
+					var findItem = InvokeMember(find, "GetFirst", BindingFlags.InvokeMethod, null);
 
 					var calendarGroups2 = new Dictionary<string, Group>();
 					while (findItem != null) {
@@ -108,7 +108,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar {
 
 							var e = getNewActivity();
 							e.SourceId = entryId;
-							e.DisplayName = body + (!string.IsNullOrEmpty(subject) ? "\r\nInclude[" + subject + "]" : "");
+							e.DisplayName = subject;
 							var categoriesPropertyValue = InvokeMember(findItem, "Categories", BindingFlags.GetProperty).ToString();
 
 							if (useCategories)
@@ -158,8 +158,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar {
 						// Each item is released before fetching the next so Outlook does not keep
 						// every enumerated item alive.
 						Marshal.ReleaseComObject(findItem);
-						findItem = InvokeMember(find, "FindNext", BindingFlags.InvokeMethod, null);
+						findItem = InvokeMember(find, "GetNext", BindingFlags.InvokeMethod, null);
 					}
+					Marshal.ReleaseComObject(find);
 					Marshal.ReleaseComObject(items);
 					Marshal.ReleaseComObject(folder);
 				}

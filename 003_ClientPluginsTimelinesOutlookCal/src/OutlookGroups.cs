@@ -29,13 +29,14 @@ namespace ClientPlugins.Timelines.OutlookCalendar {
 		}
 
 		/// <summary>
-		/// Maps an Outlook category color index to a packed color; only indexes 0 to 25 are
-		/// accepted, anything else throws ArgumentOutOfRangeException.
+		/// Maps an Outlook category color index to a packed color; -1 (no color) and indexes 0 to 25
+		/// are accepted, anything else throws ArgumentOutOfRangeException.
 		/// </summary>
 		public static int MapOutlookColorToColor(int outlookColor)
 		{
 			switch (outlookColor)
 			{
+				case -1:
 				case 0:
 					return ColorHelper.RgbValuesToColor(240, 240, 240);
 				case 1:

@@ -200,23 +200,20 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 
                 try
                 {
-                    if (State.EditedTimeline == null)
-                    {
-                        outlookCalendarTimeline.SourceAddress = "";
-                        outlookCalendarTimeline.UseCategories = UseCategories;
+                    outlookCalendarTimeline.SourceAddress = "";
+                    outlookCalendarTimeline.UseCategories = UseCategories;
 
-                        var dayStartShift = (TimeSpan)globalAppSettings.GetSnapshot(null, false).GetDayStartShift();
-                        OutlookCalendarImporter.GetEvents(
-                            outlookCalendars,
-                            UseCategories,
-                            () => timelineEntityFactory.Create<Group>(outlookCalendarTimeline),
-                            () => timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
-                            Clock.Now().Date,
-                            Clock.Now().AddDays(2).Date,
-                            dayStartShift
-                        );
-                        outlookCalendarTimeline.OutlookCalendars = outlookCalendars;
-                    }
+                    var dayStartShift = (TimeSpan)globalAppSettings.GetSnapshot(null, false).GetDayStartShift();
+                    OutlookCalendarImporter.GetEvents(
+                        outlookCalendars,
+                        UseCategories,
+                        () => timelineEntityFactory.Create<Group>(outlookCalendarTimeline),
+                        () => timelineEntityFactory.Create<Activity>(outlookCalendarTimeline),
+                        Clock.Now().Date,
+                        Clock.Now().AddDays(2).Date,
+                        dayStartShift
+                    );
+                    outlookCalendarTimeline.OutlookCalendars = outlookCalendars;
 
                     if (State.EditedTimeline == null)
                         State.AddTimeline(outlookCalendarTimeline);
