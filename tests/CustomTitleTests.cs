@@ -110,6 +110,10 @@ public class CustomTitleTests
         Assert.Null(cache.GetOrClearFromCache(window));
 
         cache.Cache(window, document);
+        Assert.Null(cache.GetOrClearFromCache(null));
+        Assert.Null(cache.GetOrClearFromCache(window));
+
+        cache.Cache(window, document);
         Assert.False(cache.CheckJumpListFileRetryExceeded());
         Assert.Null(cache.GetOrClearFromCache(window));
         for (var retry = 2; retry <= 5; retry++)
@@ -144,9 +148,12 @@ public class CustomTitleTests
             var jumpList = folder.File(Path.Combine(@"Microsoft\Windows\Recent\AutomaticDestinations", "9b9cdc69c1c24e2b.automaticDestinations-ms"));
             var now = DateTime.Now;
             WriteJumpList(jumpList, ("/home/u/old/report.txt", now.AddHours(-2)), ("/home/u/new/report.txt", now.AddHours(-1)), ("/home/u/report.txt.bak", now), ("/home/u/other.txt", now));
+            WriteJumpList(Path.Combine(Path.GetDirectoryName(jumpList)!, "1b4dd67f29cb1962.automaticDestinations-ms"), ("/home/u/notes.txt", now));
 
             var document = Title(host, "notepad", "report.txt - Notepad");
             Assert.Equal(("report.txt", "/home/u/new/report.txt"), (document?.DocumentGroupName, document?.DocumentName));
+            // The process's last jump list has no notes.txt, so every recent jump list is searched.
+            Assert.Equal("/home/u/notes.txt", Title(host, "notepad", "notes.txt - Notepad", 2)?.DocumentName);
         }
         finally
         {

@@ -61,11 +61,10 @@ public class RecentFileCache
 
         public bool IsCurrentMatch(ApplicationInfo? applicationInfo)
         {
-            // Dereferences applicationInfo without a null check once the cache is up to date, so
-            // callers must pass a non-null value here.
+            // No window matches no cached document.
             if (IsUpToDate())
             {
-                if (applicationInfo!.WindowHandle.Equals(CachedWindowHandle))
+                if (applicationInfo is not null && applicationInfo.WindowHandle.Equals(CachedWindowHandle))
                 {
                     return IsMatch(applicationInfo);
                 }

@@ -1,6 +1,5 @@
 // Stand-in for the host program's shared helpers that the plug-ins call.
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 
 namespace Finkit.ManicTime.Shared.Logging
@@ -102,18 +101,7 @@ namespace Finkit.ManicTime.Shared
 {
     public static class ObjectExtensions
     {
-        /// <summary>Null, or a tuple whose items are all null.</summary>
-        public static bool IsNull(object? value)
-        {
-            if (value is ITuple tuple)
-            {
-                for (var i = 0; i < tuple.Length; i++)
-                    if (tuple[i] is not null)
-                        return false;
-                return true;
-            }
-            return value is null;
-        }
+        public static bool IsNull(object? value) => value is null;
     }
 
     /// <summary>Keeps the most recently used entries, at most capacity of them, each for a limited time.</summary>
