@@ -80,28 +80,24 @@ public class GoogleCalendarTests
     public void WizardOnAnEditedTimelineChecksItsCalendars()
     {
         using var test = StartHost();
-        var wizard = (AddGoogleCalendarTimelineViewModel)test.Host.SourceTypes.AddTimelineViewModelFactories[Key]();
-        wizard.State = new TimelineEditorWizardState { EditedTimeline = test.Host.LoadTimeline(Key, Timeline("home@example.com")) };
+        AddGoogleCalendarTimelineViewModel LoadWizard(string timeline)
+        {
+            var wizard = (AddGoogleCalendarTimelineViewModel)test.Host.SourceTypes.AddTimelineViewModelFactories[Key]();
+            wizard.State = new TimelineEditorWizardState { EditedTimeline = test.Host.LoadTimeline(Key, timeline) };
+            wizard.OnViewLoaded(false);
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (wizard.AuthorizeCommand.CanExecute && DateTime.UtcNow < deadline)
+                Thread.Sleep(20);
+            Assert.False(wizard.AuthorizeCommand.CanExecute);
+            return wizard;
+        }
 
-        wizard.OnViewLoaded(false);
-
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (wizard.AuthorizeCommand.CanExecute && DateTime.UtcNow < deadline)
-            Thread.Sleep(20);
-        Assert.False(wizard.AuthorizeCommand.CanExecute);
+        var wizard = LoadWizard(Timeline("home@example.com"));
         Assert.Equal(new[] { ("work@example.com", false), ("home@example.com", true) }, wizard.CalendarList.Select(c => (c.Id, c.IsChecked)));
 
         // A calendar list that cannot be read is shown as the wizard's error.
         test.Folder.File(Path.Combine("Plugins", "ClientPlugins.Timelines.GoogleCalendar", "Google.Apis.Auth.OAuth2.Responses.TokenResponse-unreadable"), "not a token");
-        var failing = (AddGoogleCalendarTimelineViewModel)test.Host.SourceTypes.AddTimelineViewModelFactories[Key]();
-        failing.State = new TimelineEditorWizardState { EditedTimeline = test.Host.LoadTimeline(Key, """{"TimelineKey": "unreadable"}""") };
-
-        failing.OnViewLoaded(false);
-
-        deadline = DateTime.UtcNow.AddSeconds(30);
-        while (failing.AuthorizeCommand.CanExecute && DateTime.UtcNow < deadline)
-            Thread.Sleep(20);
-        Assert.False(failing.AuthorizeCommand.CanExecute);
+        var failing = LoadWizard("""{"TimelineKey": "unreadable"}""");
         Assert.NotNull(failing.Error);
         Assert.Null(failing.CalendarList);
     }
