@@ -46,8 +46,8 @@ public class GoogleCalendarActivityFetcher : IActivityFetcher
                 () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(timeline),
                 () => _timelineEntityFactory.Create<Activity>(timeline),
                 googleCalendarTimeline.CalendarsToShow,
-                date.AsStartDateTime((TimeSpan)dayStartShift),
-                date.AsEndDateTime((TimeSpan)dayStartShift));
+                date.AsStartDateTime(dayStartShift),
+                date.AsEndDateTime(dayStartShift));
 
             foreach (var activity in events.OrderByDescending(a => a.EndTime))
             {

@@ -32,16 +32,15 @@ public class GoogleCalendarDayViewLoader : IDayViewLoader
             {
                 foreach (var googleTimeline in timelinesWithTimestamps.Keys)
                 {
-                    var tempCopyOfFrontEndTimeline = googleTimeline;
                     // A failure on one timeline is reported for that timeline alone and the loop
                     // moves on to the rest.
                     try
                     {
                         var events = _googleCalendarImporter.GetEvents(
-                            ((GoogleCalendarTimeline)tempCopyOfFrontEndTimeline).TimelineKey,
-                            () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(tempCopyOfFrontEndTimeline),
-                            () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Activities.Activity>(tempCopyOfFrontEndTimeline),
-                            ((GoogleCalendarTimeline)tempCopyOfFrontEndTimeline).CalendarsToShow,
+                            ((GoogleCalendarTimeline)googleTimeline).TimelineKey,
+                            () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Groups.Group>(googleTimeline),
+                            () => _timelineEntityFactory.Create<Finkit.ManicTime.Plugins.Activities.Activity>(googleTimeline),
+                            ((GoogleCalendarTimeline)googleTimeline).CalendarsToShow,
                             fromLocalTime,
                             toLocalTime);
                         // Success carries a null exception and an empty folder array.

@@ -28,28 +28,25 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             var calendarEvents = googleCalendarService.GetCalendarEvents(timelineKey, from, to, calendarIds).Result;
 
             return calendarEvents.SelectMany(
-                a =>
+                calendar =>
                     {
                         var dayStartShift = globalAppSettings.GetSnapshot(null, false).GetDayStartShift();
                         var group = createGroup();
-                        group.SourceId = a.Id;
-                        group.Color = a.Color;
-                        group.DisplayName = a.Title;
+                        group.SourceId = calendar.Id;
+                        group.Color = calendar.Color;
+                        group.DisplayName = calendar.Title;
                         group.DisplayKey = group.DisplayName;
 
-                        return a.CalendarEvents
-                            .Where(aa =>
+                        return calendar.CalendarEvents
+                            .Where(calendarEvent =>
                             {
-                                if (aa.IsAllDay)
+                                if (calendarEvent.IsAllDay)
                                 {
-                                    var eventStartTime = aa.StartTime;
-                                    var eventEndTime = aa.EndTime;
-
                                     // An all-day event is kept only if it starts no later than the
                                     // day start of from and ends no earlier than the day start of
                                     // to, so it must span the whole viewed range.
-                                    return !(eventStartTime.DateTime.FromUnshiftedDateTime() > from.AsStartDate(dayStartShift))
-                                           && !(eventEndTime.DateTime.FromUnshiftedDateTime() < to.AsStartDate(dayStartShift));
+                                    return !(calendarEvent.StartTime.DateTime.FromUnshiftedDateTime() > from.AsStartDate(dayStartShift))
+                                           && !(calendarEvent.EndTime.DateTime.FromUnshiftedDateTime() < to.AsStartDate(dayStartShift));
                                 }
 
                                 return true;

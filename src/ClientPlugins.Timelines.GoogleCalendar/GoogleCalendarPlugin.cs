@@ -21,30 +21,30 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         public const string SourceTypeName = "ManicTime/GoogleCalendar";
         public const string TimelineTypeName = "ManicTime/GoogleCalendar";
 
-        internal const string displayName = "ManicTime.Plugin.GoogleCalendar.Name";
+        internal const string NamePlugin = "ManicTime.Plugin.GoogleCalendar.Name";
 
         /// <summary>
-        /// Registers the timeline type, its wizard, fetcher and day-view loader, all under displayName.
+        /// Registers the timeline type, its wizard, fetcher and day-view loader, all under NamePlugin.
         /// </summary>
         public GoogleCalendarPlugin(ITranslator translator, ITimelineTypeRegistry timelineTypeRegistry, ISourceTypeRegistry sourceTypeRegistry,
             PluginContext pluginContext, GoogleCalendarDayViewLoader loader,
             Func<AddGoogleCalendarTimelineViewModel> createAddGoogleCalendarTimelineViewModel, GoogleCalendarActivityFetcher googleCalendarActivityFetcher)
         {
-            var timelineType = new TimelineType(pluginContext.Spec, displayName, () => translator.GetTranslation(displayName))
+            var timelineType = new TimelineType(pluginContext.Spec, NamePlugin, () => translator.GetTranslation(NamePlugin))
                 .WithAllowMultipleInstances(true);
 
             timelineTypeRegistry.RegisterTimeline(timelineType);
-            timelineTypeRegistry.RegisterTimelineFactory(displayName,
-                () => new GoogleCalendarTimeline(timelineType, TimelineTypeName, displayName,
+            timelineTypeRegistry.RegisterTimelineFactory(NamePlugin,
+                () => new GoogleCalendarTimeline(timelineType, TimelineTypeName, NamePlugin,
                     timeline => timeline.TimelineType.GetDefaultDisplayName()));
-            timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(displayName, () => new SingleGroupActivity());
-            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(displayName, createAddGoogleCalendarTimelineViewModel);
+            timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(NamePlugin, () => new SingleGroupActivity());
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(NamePlugin, createAddGoogleCalendarTimelineViewModel);
             sourceTypeRegistry.RegisterSourceType(
-                new SourceType(displayName, () => translator.GetTranslation(displayName), 6)
+                new SourceType(NamePlugin, () => translator.GetTranslation(NamePlugin), 6)
                     .WithHelpTopic(WebTopics.HelpAddGoogleTimeline));
 
-            sourceTypeRegistry.RegisterActivityFetcher(displayName, googleCalendarActivityFetcher);
-            sourceTypeRegistry.RegisterDayViewLoader(displayName, loader);
+            sourceTypeRegistry.RegisterActivityFetcher(NamePlugin, googleCalendarActivityFetcher);
+            sourceTypeRegistry.RegisterDayViewLoader(NamePlugin, loader);
         }
     }
 }

@@ -20,49 +20,49 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
     /// </summary>
     public class AddGoogleCalendarTimelineViewModel : WizardModel<TimelineEditorWizardState>
     {
-        private readonly ITimelineFactory fo;
-        private readonly GoogleCalendarService fp;
-        private DelegateCommand fq;
-        private string fr;
-        private bool fs;
-        private Exception ft;
-        private GoogleCalendarListItem[] fu;
-        private bool fv;
-        private string fw;
+        private readonly ITimelineFactory _timelineFactory;
+        private readonly GoogleCalendarService _googleCalendarService;
+        private DelegateCommand _authorizeCommand;
+        private string _title;
+        private bool _connectionStatusVisible;
+        private Exception _error;
+        private GoogleCalendarListItem[] _calendarList;
+        private bool _calendarListVisible;
+        private string _connectionErrorHelpTopic;
         /// <summary>
         /// Key generated once per page instance; a new timeline uses it for both the credential
         /// request and its TimelineKey, so the two stay paired.
         /// </summary>
-        private readonly string fy = Guid.NewGuid().ToString();
-        private UserCredential fx;
-        private CancellationTokenSource fz;
+        private readonly string _timelineKey = Guid.NewGuid().ToString();
+        private UserCredential _credential;
+        private CancellationTokenSource _cts;
         public DelegateCommand AuthorizeCommand
         {
-            get { return fq; }
+            get { return _authorizeCommand; }
 
-            private set { fq = value; }
+            private set { _authorizeCommand = value; }
         }
 
         public string Title
         {
-            get { return fr; }
+            get { return _title; }
             set
             {
-                if (fr == value)
+                if (_title == value)
                     return;
-                fr = value;
+                _title = value;
                 OnPropertyChanged(nameof(Title));
             }
         }
 
         public bool ConnectionStatusVisible
         {
-            get { return fs; }
+            get { return _connectionStatusVisible; }
             set
             {
-                if (fs == value)
+                if (_connectionStatusVisible == value)
                     return;
-                fs = value;
+                _connectionStatusVisible = value;
 
                 OnPropertyChanged(nameof(ConnectionStatusVisible));
                 // ConnectionSuccessful is computed, so it is re-announced whenever the status area
@@ -73,51 +73,51 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         public Exception Error
         {
-            get { return ft; }
+            get { return _error; }
             set
             {
-                if (ft == value)
+                if (_error == value)
                     return;
-                ft = value;
+                _error = value;
                 // Assigning the same exception twice shows nothing; the equality check returns
                 // before the error is displayed.
-                ViewHelper.ShowError(WindowHost, ft);
+                ViewHelper.ShowError(WindowHost, _error);
                 OnPropertyChanged(nameof(ConnectionSuccessful));
             }
         }
 
         public GoogleCalendarListItem[] CalendarList
         {
-            get { return fu; }
+            get { return _calendarList; }
             set
             {
-                if (fu == value)
+                if (_calendarList == value)
                     return;
-                fu = value;
+                _calendarList = value;
                 OnPropertyChanged(nameof(CalendarList));
             }
         }
 
         public bool CalendarListVisible
         {
-            get { return fv; }
+            get { return _calendarListVisible; }
             set
             {
-                if (fv == value)
+                if (_calendarListVisible == value)
                     return;
-                fv = value;
+                _calendarListVisible = value;
                 OnPropertyChanged(nameof(CalendarListVisible));
             }
         }
 
         public string ConnectionErrorHelpTopic
         {
-            get { return fw; }
+            get { return _connectionErrorHelpTopic; }
             set
             {
-                if (fw == value)
+                if (_connectionErrorHelpTopic == value)
                     return;
-                fw = value;
+                _connectionErrorHelpTopic = value;
                 OnPropertyChanged(nameof(ConnectionErrorHelpTopic));
             }
         }
@@ -128,7 +128,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             {
                 // In add mode no credential means not connected yet; in edit mode the stored
                 // timeline counts as connected and only Error decides.
-                if (State.EditedTimeline == null && fx == null)
+                if (State.EditedTimeline == null && _credential == null)
                     return false;
 
                 return Error == null;
@@ -137,8 +137,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         public AddGoogleCalendarTimelineViewModel(ITimelineFactory timelineFactory, GoogleCalendarService googleCalendarService)
         {
-            fo = timelineFactory;
-            fp = googleCalendarService;
+            _timelineFactory = timelineFactory;
+            _googleCalendarService = googleCalendarService;
 
             Name = Title = Translation.Current["Addon.GoogleCalendar.Name"];
             HelpTopic = WebTopics.HelpAddGoogleTimeline;
@@ -177,10 +177,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 IsRefreshing = true;
 
                 ShowCancelButton = true;
-                fz = new CancellationTokenSource();
-                // The token source lives in fz so OnCancel can stop a sign-in that is waiting on
+                _cts = new CancellationTokenSource();
+                // The token source lives in _cts so OnCancel can stop a sign-in that is waiting on
                 // the browser.
-                await CanDisplayGoogleCalendars(fz.Token);
+                await CanDisplayGoogleCalendars(_cts.Token);
             }
             catch (OperationCanceledException)
             {
@@ -189,14 +189,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             {
                 // Clearing the credential makes ConnectionSuccessful false and
                 // DisplayGoogleCalendarsSync refuse to create a timeline.
-                fx = null;
+                _credential = null;
                 Error = ex;
             }
             finally
             {
                 ShowCancelButton = false;
                 IsRefreshing = false;
-                fz = null;
+                _cts = null;
             }
 
             try
@@ -218,12 +218,12 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         {
             if (State.EditedTimeline == null)
             {
-                CalendarList = await fp.GetCalendarList(fy);
+                CalendarList = await _googleCalendarService.GetCalendarList(_timelineKey);
             }
             else
             {
                 var editedTimeline = (GoogleCalendarTimeline)State.EditedTimeline;
-                CalendarList = await fp.GetCalendarList(editedTimeline.TimelineKey);
+                CalendarList = await _googleCalendarService.GetCalendarList(editedTimeline.TimelineKey);
 
                 if (editedTimeline.CalendarsToShow != null)
                     CalendarList.Each(a => { if (editedTimeline.CalendarsToShow.Contains(a.Id)) a.IsChecked = true; });
@@ -240,8 +240,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         private async Task<bool> CanDisplayGoogleCalendars(CancellationToken token)
         {
-            fx = await fp.GetCredentialsAsync(fy, token);
-            return fx != null;
+            _credential = await _googleCalendarService.GetCredentialsAsync(_timelineKey, token);
+            return _credential != null;
         }
 
         private bool DisplayGoogleCalendars()
@@ -256,16 +256,16 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             GoogleCalendarTimeline editedGoogleCalendarTimeline;
             if (State.EditedTimeline == null)
             {
-                if (fx == null)
+                if (_credential == null)
                 {
                     return false;
                 }
 
-                editedGoogleCalendarTimeline = (GoogleCalendarTimeline)fo.Create(GoogleCalendarPlugin.displayName, "All, {0}");
-                editedGoogleCalendarTimeline.SourceTypeName = GoogleCalendarPlugin.displayName;
-                editedGoogleCalendarTimeline.TimelineKey = fy;
-                // Uses the signed-in account's UserId; only reachable when fx is not null.
-                editedGoogleCalendarTimeline.SourceAddress = $"https://calendar.google.com/calendar/embed?src={fx.UserId}";
+                editedGoogleCalendarTimeline = (GoogleCalendarTimeline)_timelineFactory.Create(GoogleCalendarPlugin.NamePlugin, "All, {0}");
+                editedGoogleCalendarTimeline.SourceTypeName = GoogleCalendarPlugin.NamePlugin;
+                editedGoogleCalendarTimeline.TimelineKey = _timelineKey;
+                // Uses the signed-in account's UserId; only reachable when _credential is not null.
+                editedGoogleCalendarTimeline.SourceAddress = $"https://calendar.google.com/calendar/embed?src={_credential.UserId}";
 
             }
             else
@@ -314,10 +314,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         {
             // Only closes the wizard while a sign-in is pending; otherwise cancelling does nothing
             // here.
-            if (fz != null)
+            if (_cts != null)
             {
-                fz.Cancel();
-                fz.Dispose();
+                _cts.Cancel();
+                _cts.Dispose();
                 base.OnCloseRequested(MessageButtons.Cancel);
             }
         }
