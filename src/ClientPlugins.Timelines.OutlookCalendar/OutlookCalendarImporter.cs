@@ -91,7 +91,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar {
 					var find = InvokeMember(items, "Restrict", BindingFlags.InvokeMethod, filter);
 					var findItem = InvokeMember(find, "GetFirst", BindingFlags.InvokeMethod, null);
 
-					var calendarGroups2 = new Dictionary<string, Group>();
+					var bodyGroups = new Dictionary<string, Group>();
 					while (findItem != null) {
 						var start = (DateTime)InvokeMember(findItem, "Start", BindingFlags.GetProperty);
 						var end = (DateTime)InvokeMember(findItem, "End", BindingFlags.GetProperty);
@@ -120,17 +120,16 @@ namespace ClientPlugins.Timelines.OutlookCalendar {
 								// Without categories, appointments are grouped by body text,
 								// ignoring case; the first spelling seen becomes the group's
 								// display name.
-								var calendarGroupCategory = body;
-								if (!calendarGroups2.ContainsKey(calendarGroupCategory.ToLower()))
+								if (!bodyGroups.ContainsKey(body.ToLower()))
 								{
-									var subjectGroup = getNewGroup();
-									subjectGroup.DisplayName = calendarGroupCategory;
-									subjectGroup.DisplayKey = subjectGroup.DisplayName;
-									subjectGroup.Color = RandomColorGenerator.GetRandomColor(calendarGroupCategory);
-									subjectGroup.SourceId = calendarGroupCategory;
-									calendarGroups2.Add(calendarGroupCategory.ToLower(), subjectGroup);
+									var bodyGroup = getNewGroup();
+									bodyGroup.DisplayName = body;
+									bodyGroup.DisplayKey = bodyGroup.DisplayName;
+									bodyGroup.Color = RandomColorGenerator.GetRandomColor(body);
+									bodyGroup.SourceId = body;
+									bodyGroups.Add(body.ToLower(), bodyGroup);
 								}
-								e.Group = calendarGroups2[calendarGroupCategory.ToLower()];
+								e.Group = bodyGroups[body.ToLower()];
 							}
 							// Location, marked with an anchor, comes first, with the description
 							// on the next line; either part may be missing, and both missing gives
@@ -141,9 +140,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar {
 								  : description)
 							  : "";
 							e.TooltipDescription = tooltipDescription;
-							var detailsDescription = tooltipDescription;
-							e.DetailsDescription = e.DisplayName.GetPluginDetailsDescription(detailsDescription);
-							e.TooltipDescription = e.DisplayName.GetPluginTooltipDescription(detailsDescription);
+							e.DetailsDescription = e.DisplayName.GetPluginDetailsDescription(tooltipDescription);
+							e.TooltipDescription = e.DisplayName.GetPluginTooltipDescription(tooltipDescription);
 							if (allDay) {
 								e.StartTime = from;
 								e.EndTime = to;
@@ -210,7 +208,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar {
 							var id = InvokeMember(folder, "EntryID", BindingFlags.GetProperty);
 							all.Add(new OutlookCalendarFolder
 							{
-								Name = string.IsNullOrEmpty(indent) ? name.ToString() : (indent + "/" + (name == null ? null : name.ToString())),
+								Name = string.IsNullOrEmpty(indent) ? name.ToString() : (indent + "/" + name?.ToString()),
 								Id = id.ToString()
 							});
 							break;
@@ -218,7 +216,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar {
 					var subFolders = InvokeMember(folder, "Folders", BindingFlags.GetProperty);
 					if ((int)defaultItemType == 1 || depth <= 1)
 					{
-						GetCalendarFolders(all, string.IsNullOrEmpty(indent) ? name.ToString() : (indent + "/" + (name == null ? null : name.ToString())), subFolders, depth + 1);
+						GetCalendarFolders(all, string.IsNullOrEmpty(indent) ? name.ToString() : (indent + "/" + name?.ToString()), subFolders, depth + 1);
 					}
 					Marshal.ReleaseComObject(subFolders);
 				}

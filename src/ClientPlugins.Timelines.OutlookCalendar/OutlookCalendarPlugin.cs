@@ -13,7 +13,7 @@ using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 [Plugin] 
 public class OutlookCalendarPlugin
 {
-	internal const string resourceName = "ManicTime.Plugin.OutlookCalendar.Name";
+	internal const string NamePlugin = "ManicTime.Plugin.OutlookCalendar.Name";
 
 	public const string SourceTypeName = "ManicTime/OutlookCalendar";
 
@@ -24,26 +24,26 @@ public class OutlookCalendarPlugin
 	public const string TimelineTypeName = "ManicTime/OutlookCalendar";
 
 	/// <summary>
-	/// Registers the timeline type, its wizard, fetcher and day-view loader, all under resourceName.
+	/// Registers the timeline type, its wizard, fetcher and day-view loader, all under NamePlugin.
 	/// </summary>
 	public OutlookCalendarPlugin(ITranslator translator, ITimelineTypeRegistry timelineTypeRegistry, ISourceTypeRegistry sourceTypeRegistry,
 		PluginContext pluginContext, OutlookCalendarDayViewLoader loader,
 		Func<AddOutlookCalendarSourceTimelineViewModel> createAddOutlookCalendarSourceTimelineViewModel, OutlookCalendarActivityFetcher outlookCalendarActivityFetcher)
 	{
-		var timelineType = new TimelineType(pluginContext.Spec, resourceName, () => translator.GetTranslation(resourceName))
+		var timelineType = new TimelineType(pluginContext.Spec, NamePlugin, () => translator.GetTranslation(NamePlugin))
 			.WithAllowMultipleInstances(true);
 
 		timelineTypeRegistry.RegisterTimeline(timelineType);
-		timelineTypeRegistry.RegisterTimelineFactory(resourceName,
-			() => new OutlookCalendarTimeline(timelineType, TimelineTypeName, resourceName,
+		timelineTypeRegistry.RegisterTimelineFactory(NamePlugin,
+			() => new OutlookCalendarTimeline(timelineType, TimelineTypeName, NamePlugin,
 				timeline => timeline.TimelineType.GetDefaultDisplayName()));
-		timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(resourceName, () => new SingleGroupActivity());
-		sourceTypeRegistry.RegisterAddTimelineViewModelFactory(resourceName, createAddOutlookCalendarSourceTimelineViewModel);
+		timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(NamePlugin, () => new SingleGroupActivity());
+		sourceTypeRegistry.RegisterAddTimelineViewModelFactory(NamePlugin, createAddOutlookCalendarSourceTimelineViewModel);
 		sourceTypeRegistry.RegisterSourceType(
-			new SourceType(resourceName, () => translator.GetTranslation(resourceName), 5)
+			new SourceType(NamePlugin, () => translator.GetTranslation(NamePlugin), 5)
 				.WithHelpTopic(WebTopics.HelpAddOutlookTimeline));
 
-		sourceTypeRegistry.RegisterActivityFetcher(resourceName, outlookCalendarActivityFetcher);
-		sourceTypeRegistry.RegisterDayViewLoader(resourceName, loader);
+		sourceTypeRegistry.RegisterActivityFetcher(NamePlugin, outlookCalendarActivityFetcher);
+		sourceTypeRegistry.RegisterDayViewLoader(NamePlugin, loader);
 	}
 }

@@ -33,8 +33,7 @@ public class OutlookCalendarTimeline : Timeline
 				return UseCategories = true;
 			}
 
-			// Value is non-null here, so the false fallback never applies.
-			return value ?? false;
+			return value.Value;
 		}
 		set => Properties["UseCategories"] = value;
 	}

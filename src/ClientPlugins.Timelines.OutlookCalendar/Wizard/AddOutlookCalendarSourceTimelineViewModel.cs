@@ -121,7 +121,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 
             var folders = OutlookCalendarImporter.GetAllCalendarFolders();
             OutlookCalendars = folders.Select(a => new OutlookCalendarModelItem { OutlookCalendarFolder = a }).ToList();
-            if (OutlookCalendars.Count() == 1)
+            if (OutlookCalendars.Count == 1)
                 OutlookCalendars[0].IsChecked = true;
 
             if (State.EditedTimeline != null)
@@ -134,7 +134,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                     ? Translation.Current["PluginName_OutlookCalendar"]
                     : State.EditedTimeline.DisplayName;
                 UpdateInterval = State.EditedTimeline.UpdateInterval.TotalSeconds.ToString();
-                UseCategories = ((OutlookCalendarTimeline)(object)State.EditedTimeline).UseCategories;
+                UseCategories = ((OutlookCalendarTimeline)State.EditedTimeline).UseCategories;
             }
 
             OnPropertyChanged(nameof(MultipleCalendars));
@@ -182,13 +182,13 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                         Color = GetSavedCalendarColor(a.OutlookCalendarFolder.Id)
                     })
                     .ToList();
-                if (outlookCalendars.Count() == 0) return false;
+                if (outlookCalendars.Count == 0) return false;
 
                 OutlookCalendarTimeline outlookCalendarTimeline;
                 if (State.EditedTimeline == null)
                 {
-                    outlookCalendarTimeline = (OutlookCalendarTimeline)timelineFactory.Create(OutlookCalendarPlugin.resourceName, "OutlookCalendar");
-                    outlookCalendarTimeline.SourceTypeName = OutlookCalendarPlugin.resourceName;
+                    outlookCalendarTimeline = (OutlookCalendarTimeline)timelineFactory.Create(OutlookCalendarPlugin.NamePlugin, "OutlookCalendar");
+                    outlookCalendarTimeline.SourceTypeName = OutlookCalendarPlugin.NamePlugin;
                 }
                 else
                 {
@@ -203,7 +203,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                     outlookCalendarTimeline.SourceAddress = "";
                     outlookCalendarTimeline.UseCategories = UseCategories;
 
-                    var dayStartShift = (TimeSpan)globalAppSettings.GetSnapshot(null, false).GetDayStartShift();
+                    var dayStartShift = globalAppSettings.GetSnapshot(null, false).GetDayStartShift();
                     OutlookCalendarImporter.GetEvents(
                         outlookCalendars,
                         UseCategories,
