@@ -13,23 +13,20 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 {
     public partial class ExchangeCalendarActivityFetcher : IActivityFetcher
     {
-        /// <summary>
-        /// Partial class; the calendar fields are used by the part that defines the item query.
-        /// </summary>
         private readonly ITimelineEntityFactory _timelineEntityFactory;
 
         private readonly Office365Credentials _credentials;
         private readonly Office365CalendarService _office365CalenderService;
-        private readonly IPE _iIpe;
+        private readonly IPE _ipe;
         private readonly GlobalAppSettings _globalAppSettings;
 
-        public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+        public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE ipe, GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
 
             _credentials = credentials;
             _office365CalenderService = office365CalenderService;
-            _iIpe = iIpe;
+            _ipe = ipe;
             _globalAppSettings = globalAppSettings;
         }
 

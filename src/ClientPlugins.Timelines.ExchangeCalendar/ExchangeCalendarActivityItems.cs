@@ -17,7 +17,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             var dayStartShift = _globalAppSettings.GetSnapshot().GetDayStartShift();
             return ExchangeCalendarActivityItems.GetActivityItems(timeline, startDate.AsStartDateTime(dayStartShift), endDate.AsEndDateTime(dayStartShift),
-                _credentials, _office365CalenderService, _iIpe, dayStartShift);
+                _credentials, _office365CalenderService, _ipe, dayStartShift);
         }
     }
 
@@ -26,7 +26,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         private Activity[] GetActivityItems(Timeline timeline, DateTime from, DateTime to)
         {
             return ExchangeCalendarActivityItems.GetActivityItems(timeline, from, to,
-                _credentials, _office365CalenderService, _iIpe, _globalAppSettings.GetSnapshot().GetDayStartShift());
+                _credentials, _office365CalenderService, _ipe, _globalAppSettings.GetSnapshot().GetDayStartShift());
         }
     }
 

@@ -19,16 +19,16 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         private readonly Office365Credentials _credentials;
         private readonly Office365CalendarService _office365CalenderService;
-        private readonly IPE _iIpe;
+        private readonly IPE _ipe;
         private readonly GlobalAppSettings _globalAppSettings;
 
-        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE ipe, GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
 
             _credentials = credentials;
             _office365CalenderService = office365CalenderService;
-            _iIpe = iIpe;
+            _ipe = ipe;
             _globalAppSettings = globalAppSettings;
         }
 

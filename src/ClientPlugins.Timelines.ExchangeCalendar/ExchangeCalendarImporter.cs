@@ -91,7 +91,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 activity.SourceId = item.Id;
                 // Title format is Subject (Location) [cat1, cat2]. Each part is left out when it
                 // is empty, so a bare subject stays as it is.
-                activity.DisplayName = $"{item.Subject}{(string.IsNullOrEmpty(item.Location?.DisplayName) ? "" : $" ({item.Location.DisplayName})")}{((item.Categories!=null && item.Categories.Count > 0) ? $" [{string.Join(", ", item.Categories)}]":"")}"; ;
+                activity.DisplayName = $"{item.Subject}{(string.IsNullOrEmpty(item.Location?.DisplayName) ? "" : $" ({item.Location.DisplayName})")}{((item.Categories!=null && item.Categories.Count > 0) ? $" [{string.Join(", ", item.Categories)}]":"")}";
                 activity.Group = group;
                 string subject = item.Subject;
                 activity.TooltipDescription = activity.DisplayName.GetPluginTooltipDescription(subject);
@@ -102,8 +102,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 // displayed without counting as tracked time.
                 if (item.IsAllDay)
                 {
-                    activity.StartTime = (DateTimeOffset) from;
-                    activity.EndTime = (DateTimeOffset) to;
+                    activity.StartTime = from;
+                    activity.EndTime = to;
                     activity.IsActive = false;
                 }
                 else
@@ -156,16 +156,16 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 
                 if (item.IsAllDayEvent)
                 {
-                    activity.StartTime = (DateTimeOffset) from;
-                    activity.EndTime = (DateTimeOffset) to;
+                    activity.StartTime = from;
+                    activity.EndTime = to;
                     activity.IsActive = false;
                 }
                 else
                 {
                     // The start and end are clamped to from and to. Example: a meeting from 08:00
                     // to 10:00 shown from 09:00 yields 09:00 to 10:00.
-                    activity.StartTime = (DateTimeOffset)(from > item.Start.ToLocalTime() ? from : item.Start.ToLocalTime());
-                    activity.EndTime = (DateTimeOffset)(to < item.End.ToLocalTime() ? to : item.End.ToLocalTime());
+                    activity.StartTime = from > item.Start.ToLocalTime() ? from : item.Start.ToLocalTime();
+                    activity.EndTime = to < item.End.ToLocalTime() ? to : item.End.ToLocalTime();
                 }
 
                 activities.Add(activity);

@@ -39,7 +39,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // The factory creates empty timelines of this type. Display names come from
             // translation keys when they are needed, not when the type is registered.
             timelineTypeRegistry.RegisterTimelineFactory(NamePlugin,
-                () => new ExchangeCalendarTimeline(timelineType, "ManicTime/ExchangeCalendar", "ManicTime.Plugin.ExchangeCalendar.Timeline.TimelineType.DefaultDisplayName",
+                () => new ExchangeCalendarTimeline(timelineType, ExchangeCalendarLoaderPluginConstants.TimelineTypeName, "ManicTime.Plugin.ExchangeCalendar.Timeline.TimelineType.DefaultDisplayName",
                     timeline => timeline.TimelineType.GetDefaultDisplayName()));
             // Each entry belongs to exactly one group. The importer puts every meeting into a
             // single group per fetch.

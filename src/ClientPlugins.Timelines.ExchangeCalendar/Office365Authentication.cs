@@ -27,7 +27,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         {
             var publicClientApplication = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId)
                 .WithAuthority(AadAuthorityAudience.AzureAdAndPersonalMicrosoftAccount, true)
-                .WithRedirectUri("http://localhost")
+                .WithRedirectUri(AuthenticationConstants.ReplyUri)
                 .Build();
 
             // Registered before the interactive call so the cache written during sign-in is
@@ -36,7 +36,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             var authenticationResult = await publicClientApplication.AcquireTokenInteractive(AuthenticationConstants.GraphScopes).ExecuteAsync(cancellationToken);
 
-            this.globalCredentials.SetGlobalCredentials(authenticationResult, this.serializedTokenCache, "MsalV3");
+            this.globalCredentials.SetGlobalCredentials(authenticationResult, this.serializedTokenCache, SerializedTokenCacheFormat);
         }
 
         /// <summary>
@@ -57,7 +57,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     return;
                 }
 
-                var publicClientApplication = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId).WithRedirectUri("http://localhost").Build();
+                var publicClientApplication = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId).WithRedirectUri(AuthenticationConstants.ReplyUri).Build();
 
                 // The saved cache has to be restored before GetAccountsAsync, otherwise the fresh
                 // application has no accounts and the silent call has nothing to use.

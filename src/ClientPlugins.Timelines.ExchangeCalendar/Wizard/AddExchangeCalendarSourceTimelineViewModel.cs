@@ -166,21 +166,21 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
         }
     }
 
-    public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory, ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+    public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory, ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalenderService, IPE ipe, GlobalAppSettings globalAppSettings)
     {
         this._timelineFactory = timelineFactory;
         this._timelineEntityFactory = timelineEntityFactory;
         this._credentials = credentials;
         this._authentication = authentication;
         this._office365CalenderService = office365CalenderService;
-        this._ipe = iIpe;
+        this._ipe = ipe;
         this._globalAppSettings = globalAppSettings;
         base.Name = Translation.Current["ExchangeSource_DisplayInGroupButtonText"];
         this.Title = Translation.Current["ExchangeSource_DisplayInGroupButtonText"];
         this.UpdateInterval = "300";
         base.HelpTopic = WebTopics.HelpAddExchangeTimeline;
         this.IsAuthSuccess = false;
-        this.TestConnectionCommand = new DelegateCommand(new Action(this.TestConnection))
+        this.TestConnectionCommand = new DelegateCommand(this.TestConnection)
         {
             CanExecute = true
         };
@@ -193,9 +193,7 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
         if (this.State.EditedTimeline != null)
         {
             this.Title = (string.IsNullOrEmpty(this.State.EditedTimeline.DisplayName) ? Translation.Current["ExchangeSource_DisplayInGroupButtonText"] : this.State.EditedTimeline.DisplayName);
-            TimeSpan timeSpan = this.State.EditedTimeline.UpdateInterval;
-            double totalSeconds = timeSpan.TotalSeconds;
-            this.UpdateInterval = totalSeconds.ToString();
+            this.UpdateInterval = this.State.EditedTimeline.UpdateInterval.TotalSeconds.ToString();
             // Edited timelines on this page are assumed to be calendar timelines; any other type
             // throws here.
             ExchangeCalendarTimeline exchangeCalendarTimeline = (ExchangeCalendarTimeline)this.State.EditedTimeline;
@@ -259,7 +257,7 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
         {
             // Validation touches bound properties, so it is marshalled to the UI thread even
             // though the caller awaits on a pool thread.
-            return Application.Current.Dispatcher.Invoke<bool>(new Func<bool>(this.NextPageClickedBeforeOpen));
+            return Application.Current.Dispatcher.Invoke<bool>(this.NextPageClickedBeforeOpen);
         });
     }
 
@@ -300,10 +298,9 @@ public partial class AddExchangeCalendarSourceTimelineViewModel : WizardModel<Ti
 
     private bool NextPageClickedBeforeOpen()
     {
-        int num;
         // An empty or non-integer interval silently falls back to 300 seconds rather than blocking
         // the page.
-        if (string.IsNullOrEmpty(this.UpdateInterval) || !int.TryParse(this.UpdateInterval, out num))
+        if (string.IsNullOrEmpty(this.UpdateInterval) || !int.TryParse(this.UpdateInterval, out _))
         {
             this.UpdateInterval = "300";
         }
