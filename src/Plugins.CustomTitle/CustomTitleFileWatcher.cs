@@ -16,8 +16,8 @@ public class CustomTitleFileWatcher
     private FileSystemWatcher? _watcherOnDirectory;
     private readonly string _path;
     private readonly string _fileName;
-    private readonly string _path2;
-    private readonly string _directoryName;
+    private readonly string _fileDirectory;
+    private readonly string _watchedDirectory;
     
     public event EventHandler Changed
     {
@@ -50,9 +50,9 @@ public class CustomTitleFileWatcher
         _path = path;
         // The watch root is the grandparent folder, so renames of the file's own folder are seen
         // too; a path with fewer than two folder levels makes this null.
-        _directoryName = Path.GetDirectoryName(Path.GetDirectoryName(path))!;
+        _watchedDirectory = Path.GetDirectoryName(Path.GetDirectoryName(path))!;
         _fileName = Path.GetFileName(path)!;
-        _path2 = Path.GetDirectoryName(path)!;
+        _fileDirectory = Path.GetDirectoryName(path)!;
     }
     
     public void Start()
@@ -64,7 +64,7 @@ public class CustomTitleFileWatcher
             
             try
             {
-                _watcher = new FileSystemWatcher(_directoryName, _fileName)
+                _watcher = new FileSystemWatcher(_watchedDirectory, _fileName)
                 {
                     IncludeSubdirectories = true,
                     EnableRaisingEvents = true,
@@ -75,7 +75,7 @@ public class CustomTitleFileWatcher
                 _watcher.Deleted += OnChanged;
                 _watcher.Renamed += OnChanged;
 
-                _watcherOnDirectory = new FileSystemWatcher(_directoryName)
+                _watcherOnDirectory = new FileSystemWatcher(_watchedDirectory)
                 {
                     IncludeSubdirectories = true,
                     EnableRaisingEvents = true,
@@ -125,10 +125,9 @@ public class CustomTitleFileWatcher
             // are dropped.
             if (_watcher != null)
             {
-                var fullPath = e.FullPath;
                 // The filter matches the name under any subfolder, so only the exact path,
                 // compared case-insensitively, counts.
-                if (String.Compare(fullPath, _path, StringComparison.OrdinalIgnoreCase) == 0)
+                if (String.Compare(e.FullPath, _path, StringComparison.OrdinalIgnoreCase) == 0)
                 {
                     RaiseEvent();
                 }
@@ -141,8 +140,8 @@ public class CustomTitleFileWatcher
         // Fires when the file's folder was renamed away and the file sits in the new name, when a
         // folder was renamed into the file's folder with the file inside, or when the file itself
         // was renamed away.
-        if (string.Compare(e.OldFullPath, _path2, StringComparison.OrdinalIgnoreCase) == 0 && File.Exists(Path.Combine(e.FullPath, _fileName)) ||
-            string.Compare(e.FullPath, _path2, StringComparison.OrdinalIgnoreCase) == 0 && File.Exists(Path.Combine(e.FullPath, _fileName)) ||
+        if (string.Compare(e.OldFullPath, _fileDirectory, StringComparison.OrdinalIgnoreCase) == 0 && File.Exists(Path.Combine(e.FullPath, _fileName)) ||
+            string.Compare(e.FullPath, _fileDirectory, StringComparison.OrdinalIgnoreCase) == 0 && File.Exists(Path.Combine(e.FullPath, _fileName)) ||
             string.Compare(e.OldFullPath, _path, StringComparison.OrdinalIgnoreCase) == 0)
         {
             RaiseEvent();

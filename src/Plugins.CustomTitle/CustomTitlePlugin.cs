@@ -29,7 +29,7 @@ namespace Plugins.CustomTitle
             // empty local file and the downloaded rules would be moved only because it matches the
             // empty template.
             CreateLocalRules(Path.Combine(snapshot.DataDir(), AppSettingsProvider.Resource.Custom_Title_Settings_json), _customTitleRetreiver.GetLocalRulesFilePath());
-            DeleteObsoleteLocalRules(_customTitleRetreiver.GetLocalRulesFilePath());
+            CreateEmptyLocalRulesIfMissing(_customTitleRetreiver.GetLocalRulesFilePath());
             _disposable = appSettings.SafeSubscribe(OnAppSettingsChanged);
         }
 
@@ -76,12 +76,11 @@ namespace Plugins.CustomTitle
             }
         }
 
-        private void DeleteObsoleteLocalRules(string localRules)
+        private void CreateEmptyLocalRulesIfMissing(string localRules)
         {
             try
             {
-                // Despite the method name, nothing is deleted: an existing file is kept as is, and
-                // a missing one is created from the empty template.
+                // An existing file is kept as is; a missing one is created from the empty template.
                 if (File.Exists(localRules))
                     return;
 

@@ -72,8 +72,8 @@ namespace Plugins.CustomTitle
 			{
 				if (TITLE_REWRITE_RULES != null)
 				{
-					var JumpList = RecentFileCache.GetOrClearFromCache(application);
-					if (JumpList is not null) { return JumpList; }
+					var cachedDocument = RecentFileCache.GetOrClearFromCache(application);
+					if (cachedDocument is not null) { return cachedDocument; }
 
 					// Rules are tried in file order; the first rule that yields a non-empty group
 					// name returns. A rule whose replacement regex finds no match is skipped, so a
@@ -156,13 +156,13 @@ namespace Plugins.CustomTitle
 							if (JumpListRecentFileRetriever.IsEnabled)
 							{
 								var recentPath = JumpListRecentFileRetriever.GetRecentFilePathDocument(document_group_name, application.ProcessId.Value);
-								var document = new DocumentInfo() { DocumentGroupName = document_group_name, DocumentName = recentPath.Item1 ?? document_name, DocumentType = UncPathToUrlHelper.UNC_TYPE };
-								if (recentPath.Item2)
+								var document = new DocumentInfo() { DocumentGroupName = document_group_name, DocumentName = recentPath.Path ?? document_name, DocumentType = UncPathToUrlHelper.UNC_TYPE };
+								if (recentPath.Searched)
 								{
 									// A hit with no recent path is left uncached until the retry
 									// limit is exceeded, so later calls query the jump list again.
 									// Once the limit is passed, the fallback document is cached.
-									if (recentPath.Item1 == null && !RecentFileCache.CheckJumpListFileRetryExceeded(true)) { } else { RecentFileCache.Cache(application, document); }
+									if (recentPath.Path != null || RecentFileCache.CheckJumpListFileRetryExceeded(true)) { RecentFileCache.Cache(application, document); }
 								}
 								return document;
 							}
@@ -184,10 +184,10 @@ namespace Plugins.CustomTitle
 		/// Regex.Replace returns the input unchanged when nothing matches. Counting the evaluator
 		/// calls is the only way to tell "no match" from "the replacement equals the input".
 		/// </summary>
-		private bool TryReplaceWindowTitle(string tilte, string title_pattern, string target_pattern, out string replaced_title)
+		private bool TryReplaceWindowTitle(string title, string title_pattern, string target_pattern, out string replaced_title)
 		{
 			int i = 0;
-			replaced_title = Regex.Replace(tilte, title_pattern, m =>
+			replaced_title = Regex.Replace(title, title_pattern, m =>
 			{
 				i++;
 				return m.Result(target_pattern);

@@ -9,31 +9,31 @@ namespace Plugins.CustomTitle;
 /// </summary>
 public class RecentFileCache
 {
-    private CachedDocument? _recentFileCacheValues;
+    private CachedDocument? _cachedDocument;
     public int _retryCount;
 
     public void Cache(ApplicationInfo applicationInfo, DocumentInfo documentInfo)
     {
-        _recentFileCacheValues = new CachedDocument(applicationInfo, documentInfo, DocumentCacheOption.WindowHandle);
+        _cachedDocument = new CachedDocument(applicationInfo, documentInfo, DocumentCacheOption.WindowHandle);
     }
 
     public DocumentInfo? GetOrClearFromCache(ApplicationInfo?  applicationInfo)
     {
-        if (_recentFileCacheValues is null)
+        if (_cachedDocument is null)
         {
             return null;
         }
 
         // On a mismatch, both the cache and the retry count are cleared, so a different window
         // starts again with a fresh budget of retries.
-        if (!_recentFileCacheValues.IsCurrentMatch(applicationInfo))
+        if (!_cachedDocument.IsCurrentMatch(applicationInfo))
         {
-            _recentFileCacheValues = null;
+            _cachedDocument = null;
             _retryCount = 0;
             return null;
         }
 
-        return _recentFileCacheValues.Document;
+        return _cachedDocument.Document;
     }
 
     public bool CheckJumpListFileRetryExceeded(bool incrementCounter = true)
@@ -41,7 +41,7 @@ public class RecentFileCache
         if (incrementCounter)
         {
             // Each counted retry also drops the cached document.
-            _recentFileCacheValues = null;
+            _cachedDocument = null;
             _retryCount += 1;
         }
 
