@@ -49,20 +49,18 @@ namespace Plugins.MsProject
                 activeWordApplicationObject = MarshalEx.GetActiveObject("Word.Application");
 
                 var activeDocument = ReflectionDynamicWrapperExtension.ToReflectionDynamicWrapper(activeWordApplicationObject).ActiveDocument;
-                var FullName = ReflectionDynamicWrapperExtension.ToReflectionDynamicWrapper(activeDocument).FullName;
+                var fullName = ReflectionDynamicWrapperExtension.ToReflectionDynamicWrapper(activeDocument).FullName;
                 // A null, empty or whitespace path yields no document rather than an entry with an
                 // empty name.
-                if (string.IsNullOrWhiteSpace(FullName))
+                if (string.IsNullOrWhiteSpace(fullName))
                     return null;
 
-                var result = new DocumentInfo
+                return new DocumentInfo
                 {
                     DocumentType = "MAM",
-                    DocumentGroupName = Path.GetFileNameWithoutExtension(FullName),
-                    DocumentName = FullName
+                    DocumentGroupName = Path.GetFileNameWithoutExtension(fullName),
+                    DocumentName = fullName
                 };
-
-                return result;
             }
             finally
             {
